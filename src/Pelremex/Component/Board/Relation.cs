@@ -1,0 +1,9 @@
+namespace Pelremex.Component.Board;
+
+/// <summary>
+/// A relation carrying content of any type, starting as the type's default.
+/// </summary>
+public class Relation<T> : RelationSettings
+{
+    public T? Content { get; set; } = default(T);
+}

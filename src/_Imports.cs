@@ -1,0 +1,31 @@
+global using System.Diagnostics;
+global using System.Diagnostics.CodeAnalysis;
+global using System.Numerics;
+global using System.Timers;
+global using Pelremex.Component.Fields;
+global using Pelremex.Entities;
+global using Pelremex.Entities.Basic;
+global using Pelremex.Entities.Basic.UI;
+global using Pelremex.Entities.Basic.UI.Board;
+global using Pelremex.Entities.Basic.UI.Board.Box;
+global using Pelremex.Entities.Basic.UI.Board.Box.BoxContent;
+global using Pelremex.Entities.Basic.UI.Board.Box.BoxStyling;
+global using Pelremex.Entities.Basic.UI.Board.Edition;
+global using Pelremex.Entities.Basic.UI.Board.Update;
+global using Pelremex.Entities.Basic.UI.Confirm;
+global using Pelremex.Entities.Basic.UI.Generators;
+global using Pelremex.Entities.Basic.Validators;
+global using Microsoft.AspNetCore.Components;
+global using Microsoft.AspNetCore.Components.Web;
+global using Microsoft.Extensions.DependencyInjection;
+global using Microsoft.JSInterop;
+
+#pragma warning disable IDE1006 // Estilos de nomenclatura
+/// <summary>
+/// The class body is empty apart from an Execute method that does nothing. The global using
+/// directives above apply to every file of the project.
+/// </summary>
+public class _Imports
+{
+    protected void Execute() { }
+}
