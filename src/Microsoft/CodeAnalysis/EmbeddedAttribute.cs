@@ -8,5 +8,5 @@ namespace Microsoft.CodeAnalysis
     /// </summary>
     [ExcludeFromCodeCoverage]
     [AttributeUsage(AttributeTargets.Module | AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Enum | AttributeTargets.Interface | AttributeTargets.Delegate)]
-    internal sealed class EmbeddedAttribute : Attribute { }
+    internal sealed partial class EmbeddedAttribute : Attribute { }
 }

@@ -6,8 +6,8 @@ namespace Pelremex.Component.Board;
 public enum BackgroundType
 {
     None,
-    Grids,
-    Points,
-    Quadrants,
+    Grid,
+    Dots,
+    Cross,
 
 }

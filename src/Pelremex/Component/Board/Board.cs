@@ -1,4 +1,4 @@
-namespace Pelremex.Component.Board;
+namespace Pelremex.Entities.Basic.UI.Board;
 
 /// <summary>
 /// Board with box content of type T and relation content of type Y; these lists are separate from

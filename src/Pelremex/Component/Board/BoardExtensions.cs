@@ -10,10 +10,10 @@ public static class BoardExtensions
   /// Values at or above float.MaxValue become "1e30", and others keep at most two decimals with
   /// invariant culture, so 12.345f gives "12.35" in any locale.
   /// </summary>
-  public static string N(float value)
+  public static string N(this float value)
     => value >= float.MaxValue ? "1e30" : value.ToString("0.##", CultureInfo.InvariantCulture);
 
-  public static string Px(float value)
+  public static string Px(this float value)
     => N(value) + "px";
 
   public static string Px(double value)

@@ -4,7 +4,7 @@ namespace Pelremex.Component.Board;
 /// </summary>
 public sealed record BoardLayoutOptions
 {
-  public BoardLayoutDirection Direction { get; set; } = BoardLayoutDirection.TopDown;
+  public BoardLayoutDirection Direction { get; set; } = BoardLayoutDirection.TopToBottom;
   public float LayerSpacing { get; set; } = 80f;
   public float BoxSpacing { get; set; } = 40f;
   public float GroupSpacing { get; set; } = 80f;

@@ -1,4 +1,4 @@
-namespace Pelremex.Component.Board;
+namespace Pelremex.Entities.Basic.UI.Board;
 
 /// <summary>
 /// A box carrying content of any type; Content starts as the type's default, null for reference

@@ -1,4 +1,4 @@
-namespace Pelremex.Component.Board;
+namespace Pelremex.Entities.Basic.UI.Board;
 
 public class BoxSettings : Position
 {
@@ -10,4 +10,5 @@ public class BoxSettings : Position
     public string Color { get; set; } = "#12ba38";
     public float Width { get; set; } = 150;
     public float Height { get; set; } = 150;
+    public bool? ShowGuides { get; set; }
 }

@@ -1,4 +1,4 @@
-namespace Pelremex.Component.Board;
+namespace Pelremex.Entities.Basic.UI.Board;
 
 /// <summary>
 /// Shared coordinates for boxes and bend points, both starting at zero.

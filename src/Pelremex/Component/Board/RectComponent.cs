@@ -50,7 +50,7 @@ namespace Pelremex.Component.Board
             }
         }
 
-        [Parameter] public Rect Rect { get; set; }
+        [Parameter] public BoxSettings Rect { get; set; }
 
         [Parameter] public float Scale { get; set; }
         [Parameter] public bool Opacity { get; set; }
@@ -61,7 +61,7 @@ namespace Pelremex.Component.Board
         [Inject] private IJSRuntime _jsR { get; set; }
 
         private float previousScale = 1;
-        private Rect previousRect;
+        private BoxSettings previousRect;
         private bool previousOpacity;
 
         protected override bool ShouldRender()
@@ -92,7 +92,7 @@ namespace Pelremex.Component.Board
 
             return shouldRender;
         }
-        private Rect RectClone()
+        private BoxSettings RectClone()
         {
 #pragma warning disable BL0005
             if (this.Rect is null)
@@ -108,7 +108,7 @@ namespace Pelremex.Component.Board
             };
 #pragma warning restore BL0005
         }
-        private bool AreRectEqual(Rect item1, Rect item2)
+        private bool AreRectEqual(BoxSettings item1, BoxSettings item2)
         {
             if (item1 is null || item2 is null)
                 return false;

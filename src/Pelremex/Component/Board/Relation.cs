@@ -1,4 +1,4 @@
-namespace Pelremex.Component.Board;
+namespace Pelremex.Entities.Basic.UI.Board;
 
 /// <summary>
 /// A relation carrying content of any type, starting as the type's default.

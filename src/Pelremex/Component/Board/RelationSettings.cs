@@ -1,6 +1,6 @@
 using System.ComponentModel.DataAnnotations.Schema;
 
-namespace Pelremex.Component.Board;
+namespace Pelremex.Entities.Basic.UI.Board;
 
 public class RelationSettings
 {
@@ -11,4 +11,11 @@ public class RelationSettings
     /// position.
     /// </summary>
     [NotMapped] public List<Vertex> Vertices { get; set; } = new();
+    public BoxAnchor? AnchorA { get; set; }
+    public BoxAnchor? AnchorB { get; set; }
+    /// <summary>
+    /// Null takes the board's RelationArrow.
+    /// </summary>
+    public RelationArrow? Arrow { get; set; }
+    public string? Label { get; set; }
 }

@@ -6,7 +6,8 @@ public static class ServiceCollectionExtensions
 {
     public static IServiceCollection AddPelremexBoard(this IServiceCollection services)
     {
-        // No services registered.
-        return services;
+        // The interop of the controls from other versions (VertexComponent, LineCompnent,
+        // RectComponent, JSInvokableComponent), one per circuit.
+        return services.AddScoped<BoardJsInterop>();
     }
 }

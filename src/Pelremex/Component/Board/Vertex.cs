@@ -1,4 +1,4 @@
-namespace Pelremex.Component.Board;
+namespace Pelremex.Entities.Basic.UI.Board;
 
 public class Vertex : Position
 {

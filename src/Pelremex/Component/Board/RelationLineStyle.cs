@@ -1,0 +1,7 @@
+namespace Pelremex.Entities.Basic.UI.Board;
+
+public enum RelationLineStyle
+{
+    Straight,
+    Curved
+}
