@@ -45,6 +45,7 @@ export function create(content, board, canvas, dotNet) {
     };
     const show = (element, visible) => { if (element) element.style.display = visible ? 'inline' : ''; };
     const top = selector => canvas.querySelector('.p-board-svg-top ' + selector);
+    const hidePorts = () => canvas.querySelectorAll('.p-board-svg-top .p-port').forEach(p => show(p, false));
     const isTyping = target => target.closest('input, textarea, select, [contenteditable=""], [contenteditable="true"]');
 
     let gesture = null;
@@ -95,6 +96,7 @@ export function create(content, board, canvas, dotNet) {
             gesture = data('drag') === 'select' ? startSelect(start, e) : startPan(start);
         }
         if (gesture) {
+            if (!port) hidePorts();
             window.addEventListener('mousemove', onMouseMove);
             window.addEventListener('mouseup', onMouseUp);
         }
@@ -290,9 +292,8 @@ export function create(content, board, canvas, dotNet) {
         if (gesture || data('connect') !== 'true' || e.target.closest('.p-port')) return;
         const box = e.target.closest('.p-box');
         portBox = box ? box.dataset.box : null;
-        const ports = canvas.querySelectorAll('.p-board-svg-top .p-port');
         if (!box) {
-            ports.forEach(p => show(p, false));
+            hidePorts();
             return;
         }
         const g = geometry(box);
@@ -303,7 +304,7 @@ export function create(content, board, canvas, dotNet) {
             bottom: [g.x + g.width / 2, g.y + g.height],
             left: [g.x, g.y + g.height / 2]
         };
-        ports.forEach(p => {
+        canvas.querySelectorAll('.p-board-svg-top .p-port').forEach(p => {
             const [x, y] = points[p.dataset.port];
             p.setAttribute('cx', x * s);
             p.setAttribute('cy', y * s);
@@ -316,7 +317,6 @@ export function create(content, board, canvas, dotNet) {
         const x = port.getAttribute('cx');
         const y = port.getAttribute('cy');
         const preview = top('.p-connect-preview');
-        const hidePorts = () => canvas.querySelectorAll('.p-board-svg-top .p-port').forEach(p => show(p, false));
         return {
             start,
             move(dx, dy, e) {
@@ -490,7 +490,8 @@ export function create(content, board, canvas, dotNet) {
 const escapeXml = text => String(text).replace(/[&<>"]/g, c => ({ '&': '&amp;', '<': '&lt;', '>': '&gt;', '"': '&quot;' })[c]);
 const attributes = values => Object.entries(values)
     .filter(([, value]) => value !== null && value !== undefined && value !== '')
-    .map(([key, value]) => `${key}="${escapeXml(value)}"`).join(' ');
+    .map(([key, value]) => ` ${key}="${escapeXml(value)}"`).join('');
+const opacity = style => style.opacity === '1' ? null : style.opacity;
 
 // The canvas as it is drawn, at the board's scale: boxes with their colours and text, the relation
 // lines with their arrow heads, and the labels.
@@ -499,24 +500,24 @@ function buildSvg(board, canvas, background) {
     const height = canvas.offsetHeight;
     const parts = [];
     if (background) {
-        parts.push(`<rect ${attributes({ width, height, fill: getComputedStyle(board).backgroundColor })}/>`);
+        parts.push(`<rect${attributes({ width, height, fill: getComputedStyle(board).backgroundColor })}/>`);
     }
     const marker = canvas.querySelector('.p-board-svg marker');
     if (marker) {
         const arrow = marker.querySelector('path');
-        parts.push(`<defs><marker ${attributes(Object.fromEntries([...marker.attributes].map(a => [a.name, a.value])))}>`
-            + `<path ${attributes({ d: arrow.getAttribute('d'), fill: getComputedStyle(arrow).fill })}/></marker></defs>`);
+        parts.push(`<defs><marker${attributes(Object.fromEntries([...marker.attributes].map(a => [a.name, a.value])))}>`
+            + `<path${attributes({ d: arrow.getAttribute('d'), fill: getComputedStyle(arrow).fill })}/></marker></defs>`);
     }
     for (const line of canvas.querySelectorAll('.p-board-svg .p-line')) {
         const style = getComputedStyle(line);
         const shape = Object.fromEntries(['x1', 'y1', 'x2', 'y2', 'd', 'marker-start', 'marker-end', 'stroke-dasharray']
             .map(a => [a, line.getAttribute(a)]));
-        parts.push(`<${line.tagName} ${attributes({
+        parts.push(`<${line.tagName}${attributes({
             ...shape,
             fill: 'none',
             stroke: style.stroke,
             'stroke-width': style.strokeWidth,
-            opacity: style.opacity
+            opacity: opacity(style)
         })}/>`);
     }
     const origin = canvas.getBoundingClientRect();
@@ -526,7 +527,7 @@ function buildSvg(board, canvas, background) {
     };
     const text = (element, x, y, anchor) => {
         const style = getComputedStyle(element);
-        return `<text ${attributes({
+        return `<text${attributes({
             x, y,
             'text-anchor': anchor,
             'dominant-baseline': 'middle',
@@ -538,31 +539,36 @@ function buildSvg(board, canvas, background) {
     for (const box of canvas.querySelectorAll('.p-box')) {
         const style = getComputedStyle(box);
         const f = frame(box);
+        const border = parseFloat(style.borderTopWidth) || 0;
         const body = box.querySelector('.p-box-body') || box;
-        parts.push(`<g ${attributes({ opacity: style.opacity === '1' ? null : style.opacity })}>`
-            + `<rect ${attributes({
-                ...f,
+        parts.push(`<g${attributes({ opacity: opacity(style) })}>`
+            // The border is drawn inside the box, as CSS does.
+            + `<rect${attributes({
+                x: f.x + border / 2,
+                y: f.y + border / 2,
+                width: f.width - border,
+                height: f.height - border,
                 rx: parseFloat(style.borderTopLeftRadius) || null,
                 fill: style.backgroundColor,
                 stroke: style.borderTopColor,
-                'stroke-width': parseFloat(style.borderTopWidth) || null
+                'stroke-width': border || null
             })}/>`
-            + text(body, f.x + (parseFloat(style.borderLeftWidth) || 0) + (parseFloat(getComputedStyle(body).paddingLeft) || 0),
+            + text(body, f.x + border + (parseFloat(getComputedStyle(body).paddingLeft) || 0),
                 f.y + parseFloat(style.fontSize), 'start')
             + '</g>');
     }
     for (const label of canvas.querySelectorAll('.p-relation-label')) {
         const style = getComputedStyle(label);
         const f = frame(label);
-        parts.push(`<g ${attributes({ opacity: style.opacity === '1' ? null : style.opacity })}>`
-            + `<rect ${attributes({ ...f, fill: style.backgroundColor })}/>`
+        parts.push(`<g${attributes({ opacity: opacity(style) })}>`
+            + `<rect${attributes({ ...f, fill: style.backgroundColor })}/>`
             + text(label, f.x + f.width / 2, f.y + f.height / 2, 'middle')
             + '</g>');
     }
     return {
         width,
         height,
-        svg: `<svg xmlns="http://www.w3.org/2000/svg" ${attributes({ width, height, viewBox: `0 0 ${width} ${height}` })}>${parts.join('')}</svg>`
+        svg: `<svg xmlns="http://www.w3.org/2000/svg"${attributes({ width, height, viewBox: `0 0 ${width} ${height}` })}>${parts.join('')}</svg>`
     };
 }
 
