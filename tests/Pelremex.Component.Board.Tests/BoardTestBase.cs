@@ -1,3 +1,4 @@
+using System.Reflection;
 using Bunit;
 using Pelremex.Component.Board;
 using Pelremex.Entities.Basic.UI.Board;
@@ -35,6 +36,30 @@ public abstract class BoardTestBase : BunitContext
         BoxIdB = b,
         Vertices = bends.Select((p, i) => new Vertex { Id = $"v-{a}-{b}-{i}", X = p.X, Y = p.Y, Order = i }).ToList()
     };
+
+    protected static Task Key(IRenderedComponent<PelremexBoard<string, string>> cut, string key, bool ctrl = false, bool shift = false) =>
+        cut.InvokeAsync(() => cut.Instance.OnBoardKey(key, ctrl, shift));
+
+    protected static string[] Selected(IRenderedComponent<PelremexBoard<string, string>> cut) =>
+        cut.FindAll(".p-box.p-box-selected").Select(b => b.Id!).ToArray();
+
+    /// <summary>
+    /// Answers the module's pointToBoard with a point at (x, y) of the board's view.
+    /// </summary>
+    protected void AnswerPointToBoard(double x, double y)
+    {
+        var type = typeof(PelremexBoard<string, string>).GetNestedType("BoardPoint", BindingFlags.NonPublic)!
+            .MakeGenericType(typeof(string), typeof(string));
+        var point = Activator.CreateInstance(type)!;
+        foreach (var (name, value) in new[] { ("X", x), ("Y", y), ("ViewX", x), ("ViewY", y) })
+        {
+            type.GetProperty(name)!.SetValue(point, value);
+        }
+        var setup = typeof(BunitJSInteropSetupExtensions).GetMethods().Single(m => m.Name == "Setup"
+            && m.GetParameters().Select(p => p.ParameterType).SequenceEqual([typeof(BunitJSInterop), typeof(string), typeof(InvocationMatcher)]));
+        var handler = setup.MakeGenericMethod(type).Invoke(null, [Controller, "pointToBoard", (InvocationMatcher)(_ => true)])!;
+        handler.GetType().GetMethod("SetResult")!.Invoke(handler, [point]);
+    }
 
     protected IRenderedComponent<PelremexBoard<string, string>> RenderBoard(Board<string, string> board,
         Action<ComponentParameterCollectionBuilder<PelremexBoard<string, string>>>? parameters = null) =>

@@ -729,7 +729,7 @@ public partial class PelremexBoard<TBox, TRelation> : ComponentBase, IAsyncDispo
             return;
         }
         // Both the filter and the names are passed through ReplaceAcent so matches ignore accents;
-        // the compare stays case-sensitive.
+        // ReplaceAcent also lowercases both, so case is ignored too.
         var normalized = filterText.ReplaceAcent();
         _hiddenIds = _board.Boxes
             .Where(b => !b.BOX_NAME.ReplaceAcent().Contains(normalized))
