@@ -94,6 +94,8 @@ test('with ?drag=select a rectangle selects the boxes inside it', async () => {
     const canvas = await page.locator('.p-board-canvas').boundingBox();
     await drag(page, { x: canvas.x + 20, y: canvas.y + 30 }, { x: canvas.x + 500, y: canvas.y + 200 });
     await until(async () => await page.locator('.p-box-selected').count() === 2, 'two selected');
+    await page.waitForTimeout(300); // the click that ended the drag must not clear them
+    assert.equal(await page.locator('.p-box-selected').count(), 2);
     assert.equal(await page.locator('.p-box-selected', { hasText: 'Álgebra' }).count(), 1);
     assert.equal(await page.locator('.p-box-selected', { hasText: 'Cálculo' }).count(), 1);
     await page.close();
