@@ -426,14 +426,20 @@ export function create(content, board, canvas, dotNet) {
         updateMinimap();
     });
     resizeObserver.observe(board);
-    board.addEventListener('keydown', onKeyDown);
-    board.addEventListener('wheel', onWheel, { passive: false });
-    board.addEventListener('mousedown', onMouseDown);
-    board.addEventListener('mousemove', onHover);
-    board.addEventListener('click', onClickCapture, true);
-    board.addEventListener('dblclick', onDoubleClick);
-    board.addEventListener('scroll', updateMinimap);
-    content.addEventListener('mousedown', onMinimapDown);
+    const listeners = [
+        [board, 'keydown', onKeyDown],
+        [board, 'wheel', onWheel, { passive: false }],
+        [board, 'mousedown', onMouseDown],
+        [board, 'mousemove', onHover],
+        [board, 'click', onClickCapture, true],
+        [board, 'dblclick', onDoubleClick],
+        [board, 'scroll', updateMinimap],
+        [content, 'mousedown', onMinimapDown],
+        // Only while a gesture is under way.
+        [window, 'mousemove', onMouseMove],
+        [window, 'mouseup', onMouseUp]
+    ];
+    listeners.slice(0, -2).forEach(([target, type, listener, options]) => target.addEventListener(type, listener, options));
 
     return {
         pointToBoard(clientX, clientY) {
@@ -469,16 +475,7 @@ export function create(content, board, canvas, dotNet) {
 
         dispose() {
             resizeObserver.disconnect();
-            board.removeEventListener('keydown', onKeyDown);
-            board.removeEventListener('wheel', onWheel);
-            board.removeEventListener('mousedown', onMouseDown);
-            board.removeEventListener('mousemove', onHover);
-            board.removeEventListener('click', onClickCapture, true);
-            board.removeEventListener('dblclick', onDoubleClick);
-            board.removeEventListener('scroll', updateMinimap);
-            content.removeEventListener('mousedown', onMinimapDown);
-            window.removeEventListener('mousemove', onMouseMove);
-            window.removeEventListener('mouseup', onMouseUp);
+            listeners.forEach(([target, type, listener, options]) => target.removeEventListener(type, listener, options));
             gesture = null;
             minimap = null;
         }
