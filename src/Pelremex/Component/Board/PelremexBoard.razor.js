@@ -125,8 +125,6 @@ export function create(content, board, canvas, dotNet) {
         if (ended.start.moved) {
             suppressClick = true;
             ended.end(e);
-        } else if (ended.cancel) {
-            ended.cancel();
         }
     }
 
@@ -231,9 +229,9 @@ export function create(content, board, canvas, dotNet) {
                 const minWidth = number('minWidth');
                 const minHeight = number('minHeight');
                 let l = from.x, t = from.y, r = from.x + from.width, b = from.y + from.height;
-                if (left) l = Math.min(Math.max(snapToGrid(l + dx), number('minLeft')), r - minWidth);
+                if (left) l = clamp(snapToGrid(l + dx), number('minLeft'), r - minWidth);
                 if (right) r = Math.max(Math.min(snapToGrid(r + dx), number('maxRight')), l + minWidth);
-                if (up) t = Math.min(Math.max(snapToGrid(t + dy), number('minTop')), b - minHeight);
+                if (up) t = clamp(snapToGrid(t + dy), number('minTop'), b - minHeight);
                 if (down) b = Math.max(Math.min(snapToGrid(b + dy), number('maxBottom')), t + minHeight);
                 result = { id: from.id, x: l, y: t, width: r - l, height: b - t };
                 place(box, result, start.scale);
