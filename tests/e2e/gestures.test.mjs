@@ -28,22 +28,31 @@ test('dragging a box moves it, and a selected group moves together', async () =>
     await page.close();
 });
 
-test('resizing from a corner handle, never under the minimum size', async () => {
+test('resizing from a corner or side handle, never under the minimum size', async () => {
     const { page } = await openBoard(app);
     await box(page, 'Cálculo').click();
-    const corner = async n => {
-        const r = await box(page, 'Cálculo').locator(`[data-handle="${n}"]`).boundingBox();
+    const handle = async (name, n) => {
+        const r = await box(page, name).locator(`[data-handle="${n}"]`).boundingBox();
         return { x: r.x + r.width / 2, y: r.y + r.height / 2 };
     };
-    const bottomRight = await corner(5);
+    const bottomRight = await handle('Cálculo', 5);
     await drag(page, bottomRight, { x: bottomRight.x + 40, y: bottomRight.y + 30 });
     await until(async () => (await model(page, 'Cálculo')).width === 200, 'the wider box');
     assert.deepEqual(await model(page, 'Cálculo'), { x: 320, y: 60, width: 200, height: 130 });
 
-    const topLeft = await corner(1);
+    const topLeft = await handle('Cálculo', 1);
     await drag(page, topLeft, { x: topLeft.x + 190, y: topLeft.y + 190 });
     await until(async () => (await model(page, 'Cálculo')).width === 100, 'the smallest box');
     assert.deepEqual(await model(page, 'Cálculo'), { x: 420, y: 90, width: 100, height: 100 });
+
+    // Side handles lie where connecting shows its ports, which a selected box does not show.
+    await box(page, 'Química').click();
+    const left = await handle('Química', 8);
+    await drag(page, left, { x: left.x - 30, y: left.y });
+    await until(async () => (await model(page, 'Química')).x === 570, 'the box widened to the left');
+    const right = await handle('Química', 4);
+    await drag(page, right, { x: right.x + 20, y: right.y });
+    await until(async () => (await model(page, 'Química')).width === 210, 'the box widened to the right');
     await page.close();
 });
 

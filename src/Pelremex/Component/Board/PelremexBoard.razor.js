@@ -285,10 +285,12 @@ export function create(content, board, canvas, dotNet) {
         };
     }
 
-    // Ports: the four side midpoints of the box under the pointer.
+    // Ports: the four side midpoints of the box under the pointer. A selected box shows none: its
+    // side handles lie at those points.
     function onHover(e) {
-        if (gesture || data('connect') !== 'true' || e.target.closest('.p-port')) return;
-        const box = e.target.closest('.p-box');
+        if (gesture || data('connect') !== 'true') return;
+        if (e.target.closest('.p-port') && !boxElement(portBox)?.classList.contains('p-box-selected')) return;
+        const box = e.target.closest('.p-box:not(.p-box-selected)');
         portBox = box ? box.dataset.box : null;
         if (!box) {
             hidePorts();
