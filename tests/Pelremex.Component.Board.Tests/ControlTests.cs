@@ -36,12 +36,21 @@ public class ControlTests : BunitContext
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         var line = context.Render<LineCompnent>(p => p.Add(c => c.Line, new Line { X1 = 1.5f, Y1 = 2, X2 = 30, Y2 = 40 }).Add(c => c.Scale, 2f));
         Assert.Equal(("3", "80"), (line.Find("line.p-line").GetAttribute("x1"), line.Find("line.p-line").GetAttribute("y2")));
+        line.Render(); // the first re-render takes the snapshot that later ones compare against
+        line.Render(p => p.Add(c => c.DiscontinueLine, true));
+        Assert.Equal("3,2", line.Find("line.p-line").GetAttribute("stroke-dasharray"));
         var rect = context.Render<RectComponent>(p => p.Add(c => c.Rect, new BoxSettings { X = 10, Y = 20, Width = 200, Height = 100 }).Add(c => c.Scale, 0.5f));
         Assert.Equal(("75", "30", "50"), (rect.Find("rect").GetAttribute("x"), rect.Find("rect").GetAttribute("y"), rect.Find("rect").GetAttribute("width")));
+        rect.Render();
+        rect.Render(p => p.Add(c => c.DiscontinueLine, true));
+        Assert.Equal("3,2", rect.Find("rect").GetAttribute("stroke-dasharray"));
 
         (string, float, float) moved = default;
         context.Render<JSInvokableComponent>(p => p.Add(c => c.UpdateBoxPosition, e => moved = e));
         await JSInvokableComponent.InvokableUpdateBoxPosition("#a", 1, 2);
+        Assert.Equal(("a", 1f, 2f), moved);
+        await context.DisposeComponentsAsync(); // a disposed control no longer receives the script's events
+        await JSInvokableComponent.InvokableUpdateBoxPosition("#b", 3, 4);
         Assert.Equal(("a", 1f, 2f), moved);
     }
 

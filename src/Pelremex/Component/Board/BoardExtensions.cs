@@ -65,8 +65,8 @@ public static class BoardExtensions
 
     // Producto escalar y longitud al cuadrado
     float dot = lineVector.X * lineVector.X + lineVector.Y * lineVector.Y;
-    // Gives 0 at box A's corner and 1 at box B's, and boxes at the same position make dot zero.
-    return (pointToLine.X * lineVector.X + pointToLine.Y * lineVector.Y) / dot;
+    // Gives 0 at box A's corner and 1 at box B's; boxes at the same position give 0.
+    return dot == 0 ? 0 : (pointToLine.X * lineVector.X + pointToLine.Y * lineVector.Y) / dot;
   }
 
   public static string ReplaceAcent(this string text)

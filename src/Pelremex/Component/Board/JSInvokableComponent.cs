@@ -7,7 +7,7 @@ namespace Pelremex.Component.Board
     /// Bridges script events to component callbacks. The static entry points are what the script
     /// calls through DotNet.invokeMethodAsync, and they forward to the last instance that rendered.
     /// </summary>
-    public class JSInvokableComponent : ComponentBase
+    public class JSInvokableComponent : ComponentBase, IDisposable
     {
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
@@ -27,8 +27,7 @@ namespace Pelremex.Component.Board
 
         /// <summary>
         /// Only one instance is reachable at a time. A second board that renders later replaces the
-        /// first, and the reference is never cleared, so a disposed instance can still receive
-        /// calls.
+        /// first, and the reference is cleared when that instance is disposed.
         /// </summary>
         private static JSInvokableComponent _component;
 
@@ -38,6 +37,12 @@ namespace Pelremex.Component.Board
             // earlier are dropped by the null checks below.
             if (firstRender)
                 _component = this;
+        }
+
+        public void Dispose()
+        {
+            if (_component == this)
+                _component = null;
         }
 
         [JSInvokable]

@@ -70,6 +70,7 @@ namespace Pelremex.Component.Board
         private float previousScale = 1;
         private Line previousLine;
         private bool previousOpacity;
+        private bool previousDiscontinueLine;
 
         protected override bool ShouldRender()
         {
@@ -83,7 +84,7 @@ namespace Pelremex.Component.Board
             if (this.Scale != previousScale)
                 shouldRender = true;
 
-            if(Opacity != previousOpacity)
+            if(Opacity != previousOpacity || DiscontinueLine != previousDiscontinueLine)
                 shouldRender = true;
 
             if (shouldRender)
@@ -93,6 +94,7 @@ namespace Pelremex.Component.Board
                 previousLine = this.LineClone();
                 previousScale = this.Scale;
                 previousOpacity = Opacity;
+                previousDiscontinueLine = DiscontinueLine;
             }
 
             return shouldRender;

@@ -63,22 +63,21 @@ namespace Pelremex.Component.Board
         private float previousScale = 1;
         private BoxSettings previousRect;
         private bool previousOpacity;
+        private bool previousDiscontinueLine;
 
         protected override bool ShouldRender()
         {
             bool shouldRender = false;
 
-            // A null Rect always reports a render even though nothing is drawn. Scale and Opacity
-            // changes are tracked separately below.
+            // A null Rect always reports a render even though nothing is drawn. Scale, Opacity and
+            // DiscontinueLine changes are tracked separately below.
             if (Rect is null || previousRect is null || !this.AreRectEqual(Rect, previousRect))
                 shouldRender = true;
 
             if (this.Scale != previousScale)
                 shouldRender = true;
 
-            // DiscontinueLine is not compared, so toggling it alone does not re-render until
-            // another tracked value changes.
-            if (this.Opacity != previousOpacity)
+            if (this.Opacity != previousOpacity || this.DiscontinueLine != previousDiscontinueLine)
                 shouldRender = true;
 
             if (shouldRender)
@@ -88,6 +87,7 @@ namespace Pelremex.Component.Board
                 previousRect = this.RectClone();
                 previousScale = this.Scale;
                 previousOpacity = this.Opacity;
+                previousDiscontinueLine = this.DiscontinueLine;
             }
 
             return shouldRender;

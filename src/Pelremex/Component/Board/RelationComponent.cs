@@ -64,7 +64,7 @@ public partial class RelationComponent
         hash.Add(BoxA.X); hash.Add(BoxA.Y); hash.Add(BoxA.Width); hash.Add(BoxA.Height);
         hash.Add(BoxB.X); hash.Add(BoxB.Y); hash.Add(BoxB.Width); hash.Add(BoxB.Height);
         hash.Add(Scale); hash.Add(Hidden); hash.Add(DiscontinueLine); hash.Add(Version);
-        hash.Add(Mode); hash.Add(LineStyle); hash.Add(Arrow);
+        hash.Add(Mode); hash.Add(LineStyle); hash.Add(Arrow); hash.Add(MarkerId);
         hash.Add(Relation.AnchorA?.X); hash.Add(Relation.AnchorA?.Y);
         hash.Add(Relation.AnchorB?.X); hash.Add(Relation.AnchorB?.Y);
 
