@@ -21,10 +21,8 @@ namespace Pelremex.Component.Board
                 // The element id must match the selector given to the script in OnAfterRenderAsync
                 // and DisposeAsync.
                 __builder.AddAttribute(2, "id", this.Vertex.Id ?? "");
-                // Position is read through the Position cast, so X and Y here are whatever that
-                // cast exposes.
-                __builder.AddAttribute(3, "cx", $"{((Position)this.Vertex).X * this.Scale}".Replace(",", "."));
-                __builder.AddAttribute(4, "cy", $"{((Position)this.Vertex).Y * this.Scale}".Replace(",", "."));
+                __builder.AddAttribute(3, "cx", $"{this.Vertex.X * this.Scale}".Replace(",", "."));
+                __builder.AddAttribute(4, "cy", $"{this.Vertex.Y * this.Scale}".Replace(",", "."));
                 // The radius scales with zoom. At Scale 2 it is "10".
                 __builder.AddAttribute(5, "r", $"{5 * this.Scale}".Replace(",", "."));
                 __builder.AddEventStopPropagationAttribute(6, "oncontextmenu", true);
@@ -65,7 +63,7 @@ namespace Pelremex.Component.Board
 
             // Id, X, Y and Order are compared by value. Opacity and Scale are tracked on their
             // own.
-            if (this.Vertex is null || this.previousVertex is null || !this.AreLineEqual(this.Vertex, this.previousVertex))
+            if (this.Vertex is null || this.previousVertex is null || !this.AreVertexEqual(this.Vertex, this.previousVertex))
                 shouldRender = true;
 
             if (this.Scale != this.previousScale)
@@ -95,22 +93,22 @@ namespace Pelremex.Component.Board
             return new()
             {
                 Id = this.Vertex.Id,
-                X = ((Position)this.Vertex).X,
-                Y = ((Position)this.Vertex).Y,
+                X = this.Vertex.X,
+                Y = this.Vertex.Y,
                 Order = this.Vertex.Order,
             };
 #pragma warning restore BL0005
         }
 
-        private bool AreLineEqual(Vertex item1, Vertex item2)
+        private bool AreVertexEqual(Vertex item1, Vertex item2)
         {
             if (item1 is null || item2 is null)
                 return false;
             if (item1.Id != item2.Id)
                 return false;
-            if (((Position)item1).X != ((Position)item2).X)
+            if (item1.X != item2.X)
                 return false;
-            if (((Position)item1).Y != ((Position)item2).Y)
+            if (item1.Y != item2.Y)
                 return false;
             if (item1.Order != item2.Order)
                 return false;
