@@ -59,8 +59,7 @@ namespace Pelremex.Component.Board
             {
                 // Script sends ids as CSS selectors, for example "#v1". The callbacks want the
                 // bare id "v1".
-                var _boxId = boxId.Replace("#", "");
-                await _component.UpdateBoxPositionComponent(_boxId, x, y);
+                await _component.UpdateBoxPositionComponent(boxId.Replace("#", ""), x, y);
             }
         }
 
@@ -69,8 +68,7 @@ namespace Pelremex.Component.Board
         {
             if (_component is not null)
             {
-                var _vertexId = vertexId.Replace("#", "");
-                await _component.UpdateVertexPositionComponent(_vertexId, x, y);
+                await _component.UpdateVertexPositionComponent(vertexId.Replace("#", ""), x, y);
             }
         }
 
@@ -79,10 +77,8 @@ namespace Pelremex.Component.Board
         {
             if (_component is not null)
             {
-                // This is a box id despite the local name. Every '#' is removed, not just a
-                // leading one.
-                var _vertexId = boxId.Replace("#", "");
-                await _component.UpdateResizableBoxComponent(_vertexId, width, height);
+                // Every '#' is removed, not just a leading one.
+                await _component.UpdateResizableBoxComponent(boxId.Replace("#", ""), width, height);
             }
         }
 
