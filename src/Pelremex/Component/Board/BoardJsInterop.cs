@@ -49,18 +49,18 @@ namespace Pelremex.Component.Board
         /// The result is deserialized into Position, so the script must return an object whose
         /// property names match Position's members.
         /// </summary>
-        public async ValueTask<Entities.Basic.UI.Board.Position> GetBoardScrollMove(string selector)
-            => await this.jsRuntime.InvokeAsync<Entities.Basic.UI.Board.Position>("GetBoardScrollMove", selector);
-        public async ValueTask<Entities.Basic.UI.Board.Position> GetElementCoordinates(string selector)
-            => await this.jsRuntime.InvokeAsync<Entities.Basic.UI.Board.Position>("GetElementCoordinates", selector);
+        public async ValueTask<Position> GetBoardScrollMove(string selector)
+            => await this.jsRuntime.InvokeAsync<Position>("GetBoardScrollMove", selector);
+        public async ValueTask<Position> GetElementCoordinates(string selector)
+            => await this.jsRuntime.InvokeAsync<Position>("GetElementCoordinates", selector);
         public async ValueTask SetMaxHeight(string selector, string maxHeight)
             => await this.jsRuntime.InvokeVoidAsync("SetMaxHeight", selector, maxHeight);
         public async ValueTask SetMaxWidth(string selector, string maxWidth)
             => await this.jsRuntime.InvokeVoidAsync("SetMaxWidth", selector, maxWidth);
-        public async ValueTask<Entities.Basic.UI.Board.Position> GetBoardScrollSize(string selector)
-            => await this.jsRuntime.InvokeAsync<Entities.Basic.UI.Board.Position>("GetBoardScrollSize", selector);
-        public async ValueTask<Entities.Basic.UI.Board.Position> GetBoardSize(string selector)
-            => await this.jsRuntime.InvokeAsync<Entities.Basic.UI.Board.Position>("GetBoardSize", selector);
+        public async ValueTask<Position> GetBoardScrollSize(string selector)
+            => await this.jsRuntime.InvokeAsync<Position>("GetBoardScrollSize", selector);
+        public async ValueTask<Position> GetBoardSize(string selector)
+            => await this.jsRuntime.InvokeAsync<Position>("GetBoardSize", selector);
         /// <summary>
         /// The deltas are passed through unchanged as doubles. The script decides whether they are
         /// relative steps or absolute positions.

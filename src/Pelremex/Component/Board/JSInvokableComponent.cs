@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
 
 namespace Pelremex.Component.Board
@@ -9,7 +10,7 @@ namespace Pelremex.Component.Board
     /// </summary>
     public class JSInvokableComponent : ComponentBase, IDisposable
     {
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
         }
 

@@ -1,5 +1,6 @@
 using Pelremex.Entities.Basic.UI.Board;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 
@@ -10,7 +11,7 @@ namespace Pelremex.Component.Board
     /// </summary>
     public class LineCompnent : ComponentBase
     {
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
             if (this.Line is not null)
             {
@@ -27,10 +28,10 @@ namespace Pelremex.Component.Board
                     __builder.AddAttribute(3, "y1", $"{this.Line.Y1 * this.Scale}".Replace(",", "."));
                     __builder.AddAttribute(4, "x2", $"{this.Line.X2 * this.Scale}".Replace(",", "."));
                     __builder.AddAttribute(5, "y2", $"{this.Line.Y2 * this.Scale}".Replace(",", "."));
-                    __builder.AddAttribute(6, "stroke-dasharray", $"3,2");
+                    __builder.AddAttribute(6, "stroke-dasharray", "3,2");
                     // Stops the right-click from bubbling to the board's own context menu handler.
                     __builder.AddEventStopPropagationAttribute(7, "oncontextmenu", true);
-                    __builder.AddAttribute(8, "oncontextmenu", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, this.ShowContextMenu));
+                    __builder.AddAttribute(8, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, this.ShowContextMenu));
                     __builder.CloseElement();
                 }
                 else
@@ -44,7 +45,7 @@ namespace Pelremex.Component.Board
                     __builder.AddAttribute(13, "x2", $"{this.Line.X2 * this.Scale}".Replace(",", "."));
                     __builder.AddAttribute(14, "y2", $"{this.Line.Y2 * this.Scale}".Replace(",", "."));
                     __builder.AddEventStopPropagationAttribute(15, "oncontextmenu", true);
-                    __builder.AddAttribute(16, "oncontextmenu", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, this.ShowContextMenu));
+                    __builder.AddAttribute(16, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, this.ShowContextMenu));
                     __builder.CloseElement();
                 }
             }

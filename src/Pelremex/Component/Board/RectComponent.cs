@@ -1,5 +1,6 @@
 using Pelremex.Entities.Basic.UI.Board;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 
@@ -10,7 +11,7 @@ namespace Pelremex.Component.Board
     /// </summary>
     public class RectComponent : ComponentBase
     {
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
             if (this.Rect is not null)
             {
@@ -25,7 +26,7 @@ namespace Pelremex.Component.Board
                     __builder.AddAttribute(2, "fill", "none");
                     __builder.AddAttribute(3, "rx", "10");
                     __builder.AddAttribute(4, "ry", "10");
-                    __builder.AddAttribute(5, "stroke-dasharray", $"3,2");
+                    __builder.AddAttribute(5, "stroke-dasharray", "3,2");
                     // The top-left sits 60 units in from the right and bottom edges and extends 40
                     // units past them. For example, X 10 and Width 200 give x = 150 * Scale.
                     __builder.AddAttribute(6, "x", $"{(this.Rect.X + this.Rect.Width - 60) * this.Scale}".Replace(",", "."));

@@ -1,5 +1,6 @@
 using Pelremex.Entities.Basic.UI.Board;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 
@@ -10,7 +11,7 @@ namespace Pelremex.Component.Board
     /// </summary>
     public class VertexComponent : ComponentBase, IAsyncDisposable
     {
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
             if (this.Vertex is not null)
             {
@@ -26,7 +27,7 @@ namespace Pelremex.Component.Board
                 // The radius scales with zoom. At Scale 2 it is "10".
                 __builder.AddAttribute(5, "r", $"{5 * this.Scale}".Replace(",", "."));
                 __builder.AddEventStopPropagationAttribute(6, "oncontextmenu", true);
-                __builder.AddAttribute(7, "oncontextmenu", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this, this.ShowContextMenu));
+                __builder.AddAttribute(7, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, this.ShowContextMenu));
 
                 __builder.CloseElement();
             }
