@@ -73,7 +73,7 @@ public static class BoardExtensions
   {
     // Null and empty input both give an empty string.
     if (string.IsNullOrEmpty(text)) return "";
-    return (text ?? "")
+    return text
       .ToLower()
       .Replace("á", "a")
       .Replace("é", "e")

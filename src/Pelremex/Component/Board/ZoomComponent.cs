@@ -9,7 +9,7 @@ namespace Pelremex.Component.Board;
 
 
 /// <summary>
-/// Controls the scale and navegation of the <see cref="BoardComponent"/>.
+/// Controls the scale and navigation of the <see cref="PelremexBoard{TBox, TRelation}"/>.
 /// </summary>
 public class ZoomComponent : ComponentBase
 {
@@ -44,7 +44,7 @@ public class ZoomComponent : ComponentBase
     public float Scale { get; set; } = 1f;
     
     /// <summary>
-    /// The actual zoom scale of the grafs component.
+    /// The zoom scale of the minimap.
     /// </summary>
     /// <value>
     /// 0.1
