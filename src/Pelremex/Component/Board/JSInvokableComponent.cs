@@ -22,9 +22,9 @@ namespace Pelremex.Component.Board
         [Parameter] public EventCallback EndMoveBoxPosition { get; set; }
         [Parameter] public EventCallback EndMoveVertexPosition { get; set; }
 
-        [Inject] private BoardJsInterop _jsI { get; set; }
+        [Inject] private BoardJsInterop JsInterop { get; set; }
 
-        [Inject] private IJSRuntime _jsR { get; set; }
+        [Inject] private IJSRuntime JSRuntime { get; set; }
 
         /// <summary>
         /// Only one instance is reachable at a time. A second board that renders later replaces the

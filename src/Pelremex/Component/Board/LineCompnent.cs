@@ -60,9 +60,9 @@ namespace Pelremex.Component.Board
 
         [Parameter] public EventCallback<Position> OnShowContextMenu { get; set; }
 
-        [Inject] private BoardJsInterop _jsI { get; set; }
+        [Inject] private BoardJsInterop JsInterop { get; set; }
 
-        [Inject] private IJSRuntime _jsR { get; set; }
+        [Inject] private IJSRuntime JSRuntime { get; set; }
 
         /// <summary>
         /// Starts at 1 so that Scale 1 alone does not force a render. When Line is null, the

@@ -57,9 +57,9 @@ namespace Pelremex.Component.Board
         [Parameter] public bool Opacity { get; set; }
 
         [Parameter] public bool DiscontinueLine { get; set; }
-        [Inject] private BoardJsInterop _jsI { get; set; }
+        [Inject] private BoardJsInterop JsInterop { get; set; }
 
-        [Inject] private IJSRuntime _jsR { get; set; }
+        [Inject] private IJSRuntime JSRuntime { get; set; }
 
         private float previousScale = 1;
         private BoxSettings previousRect;

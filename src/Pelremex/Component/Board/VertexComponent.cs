@@ -41,9 +41,9 @@ namespace Pelremex.Component.Board
 
         [Parameter] public EventCallback<(string, Position)> OnShowContextMenu { get; set; }
 
-        [Inject] private BoardJsInterop _jsI { get; set; }
+        [Inject] private BoardJsInterop JsInterop { get; set; }
 
-        [Inject] private IJSRuntime _jsR { get; set; }
+        [Inject] private IJSRuntime JSRuntime { get; set; }
 
         private float previousScale = 1;
         private Vertex previousVertex;
@@ -55,7 +55,7 @@ namespace Pelremex.Component.Board
             // null on the first render, it is never attached, even if a Vertex arrives later.
             if (firstRender &&
                 this.Vertex is not null)
-                await this._jsI.DragAndDropVertex("#" + this.Vertex.Id);
+                await this.JsInterop.DragAndDropVertex("#" + this.Vertex.Id);
         }
 
         protected override bool ShouldRender()
@@ -135,7 +135,7 @@ namespace Pelremex.Component.Board
             // Detaches the script drag handler using the same "#id" selector. If the Vertex
             // parameter changed id after the first render, this targets the newer id.
             if (this.Vertex is not null)
-                await this._jsI.RemoveDragAndDropVertex("#" + this.Vertex.Id);
+                await this.JsInterop.RemoveDragAndDropVertex("#" + this.Vertex.Id);
         }
     }
 }
